@@ -118,10 +118,13 @@ namespace FistVR
         public bool IsSlideLockHeldDown;
         public int ShotsFired;
 
+        // The mod reads and writes these private fields by reflection.
+#pragma warning disable 0414
         private bool m_isHammerCocked;
         private float m_hammerDALerp;
         private float m_triggerFloat;
         private bool m_isSeerReady = true;
+#pragma warning restore 0414
         private bool m_isSafetyEngaged;
         private bool m_isSlideLockMechanismEngaged;
 

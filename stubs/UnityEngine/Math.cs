@@ -154,7 +154,7 @@ namespace UnityEngine
         private static float Wrap(double radians)
         {
             float deg = (float)(radians * Mathf.Rad2Deg) % 360f;
-            if (deg < 0f) deg += 360f;
+            if (deg <= 0f) deg += 360f;
             return deg >= 359.9999f ? 0f : deg;
         }
     }
