@@ -142,6 +142,20 @@ public class DerringerTests : Rig
         Assert.Equal(0f, Hinge, 3);
     }
 
+    [Fact]
+    public void D2_AJerkOfTheFrameHandSwingsABarrelThatGravityLeavesAlone()
+    {
+        gun.transform.rotation = Quaternion.AngleAxis(-90f, Vector3.right);
+        WithLatch(grab: false);
+        KickOut();
+        Frames(10);
+        Assert.Equal(0f, Hinge, 3);
+
+        frameHand.Input.VelLinearWorld = new Vector3(0f, 0f, -2f);
+        Frames(10);
+        Assert.InRange(Hinge, 1f, 60f);
+    }
+
     private DerringerBarrelSwitcherHelper Switcher(List<bool> supportsDevice = null)
     {
         return Add<DerringerBarrelSwitcherHelper>(gun.gameObject, s =>
