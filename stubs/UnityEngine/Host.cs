@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's player loop: the one call a host makes to run a frame. Not part
-// of Unity's API; it exists so that the example and the tests can drive the components.
+// Stand-in for the Unity engine's player loop: Frame runs one frame as the engine would, and Reset
+// empties the scene between tests. Neither is Unity's API; they let the example and tests drive the mod.
 using System;
 using System.Collections.Generic;
 using System.Linq;
