@@ -168,11 +168,16 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             if (activeInHierarchy) Activate(false);
+            DestroyParts();
+        }
+
+        private void DestroyParts()
+        {
             foreach (Component c in m_components.ToArray())
             {
                 if (!(c is Transform)) c.DestroyComponent();
             }
-            foreach (Transform child in m_transform.m_children.ToArray()) child.gameObject.DestroyTree();
+            foreach (Transform child in m_transform.m_children.ToArray()) child.gameObject.DestroyParts();
             m_transform.m_destroyed = true;
             m_destroyed = true;
         }
