@@ -171,10 +171,7 @@ public class DerringerTests : Rig
     private void PadPress(float x, float y)
     {
         frameHand.Input.TouchpadAxes = new Vector2(x, y);
-        frameHand.Input.TouchpadPressed = true;
-        Frames(1);
-        frameHand.Input.TouchpadPressed = false;
-        Frames(1);
+        Press(ref frameHand.Input.TouchpadPressed, 1);
     }
 
     [Fact]

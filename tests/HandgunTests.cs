@@ -40,14 +40,6 @@ public class HandgunTests : Rig
         });
     }
 
-    private void Press(ref bool button, int frames)
-    {
-        button = true;
-        Frames(frames);
-        button = false;
-        Frames(1);
-    }
-
     private void Trigger(float value)
     {
         hand.Input.TriggerFloat = value;

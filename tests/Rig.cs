@@ -22,6 +22,15 @@ public abstract class Rig
         for (int i = 0; i < count; i++) Host.Frame(Dt);
     }
 
+    /// <summary>Holds a hand's button down for the given frames, then lets go for one.</summary>
+    protected static void Press(ref bool button, int frames)
+    {
+        button = true;
+        Frames(frames);
+        button = false;
+        Frames(1);
+    }
+
     protected static FVRViveHand Hand(bool streamlined = false)
     {
         FVRViveHand hand = new GameObject("hand").AddComponent<FVRViveHand>();

@@ -65,7 +65,7 @@ namespace FistVR
 
         public void PlayAudioEvent(FirearmAudioEventType eType, float pitchMod = 1f) { AudioEvents.Add(eType); }
 
-        public void PlayAudioAsHandling(AudioEvent ev, Vector3 pos) { SM.Played.Add(ev); }
+        public void PlayAudioAsHandling(AudioEvent ev, Vector3 pos) { SM.PlayGenericSound(ev, pos); }
     }
 
     public class HandgunSlide : MonoBehaviour
