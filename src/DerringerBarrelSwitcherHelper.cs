@@ -159,6 +159,10 @@ public class DerringerBarrelSwitcherHelper : MonoBehaviour
         {
             SM.PlayGenericSound(AudEvent_SwitchBarrel, transform.position);
         }
+        else
+        {
+            TargetDerringer.PlayAudioEvent(FirearmAudioEventType.FireSelector);
+        }
 
         if (hand != null)
         {

@@ -188,6 +188,7 @@ public class DerringerTests : Rig
         Assert.Same(s.BarrelStockedRecoilProfiles[1], gun.RecoilProfileStocked);
         Assert.Same(s.BarrelAudioClipSets[1], gun.AudioClipSet);
         Assert.Equal(new[] { s.AudEvent_SwitchBarrel }, SM.Played);
+        Assert.DoesNotContain(FirearmAudioEventType.FireSelector, gun.AudioEvents);
         Assert.Single(frameHand.Buzzes);
 
         gun.m_curBarrel = 0;
@@ -195,6 +196,11 @@ public class DerringerTests : Rig
         Assert.Equal((FireArmRoundType)1, gun.RoundType);
         Assert.Same(s.BarrelRecoilProfiles[0], gun.RecoilProfile);
         Assert.Equal(2, frameHand.Buzzes.Count);
+
+        s.AudEvent_SwitchBarrel = null;
+        PadPress(0.9f, 0.1f);
+        Assert.Single(SM.Played);
+        Assert.Contains(FirearmAudioEventType.FireSelector, gun.AudioEvents);
     }
 
     [Fact]

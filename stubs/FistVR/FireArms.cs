@@ -15,7 +15,8 @@ namespace FistVR
         TriggerReset,
         BreachOpen,
         BreachClose,
-        MagazineEjectRound
+        MagazineEjectRound,
+        FireSelector
     }
 
     public class AudioEvent
