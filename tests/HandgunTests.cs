@@ -170,6 +170,33 @@ public class HandgunTests : Rig
     }
 
     [Fact]
+    public void H3_RegrabResetsTheTriggerAndUncockedTheHandgunBreaksAtDoubleAction()
+    {
+        WithHelper();
+        helper.DoubleActionBreakThreshold = 0.7f;
+        gun.CockHammer(true);
+        Trigger(1f);
+        Trigger(1f);
+        Assert.Equal(1, gun.ShotsFired);
+
+        gun.EndInteraction(hand);
+        Frames(1);
+        gun.BeginInteraction(hand);
+        Trigger(0f);
+        Trigger(0.5f);
+        Assert.Equal(2, gun.ShotsFired);
+
+        gun.DeCockHammer(true, false);
+        Trigger(0f);
+        Trigger(0.65f);
+        Assert.Equal(2, gun.ShotsFired);
+        Trigger(0.7f);
+        Trigger(0.7f);
+        Assert.Equal(3, gun.ShotsFired);
+        Assert.True(Cocked);
+    }
+
+    [Fact]
     public void H3_NoBreakWithSafetyOnSlideBackOrMissingMagazine()
     {
         WithHelper();

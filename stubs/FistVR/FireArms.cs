@@ -136,10 +136,18 @@ namespace FistVR
         public override void FVRUpdate()
         {
             base.FVRUpdate();
-            if (m_hand != null)
+            m_triggerFloat = m_hand != null ? m_hand.Input.TriggerFloat : 0f;
+            if (!m_isHammerCocked) m_hammerDALerp = Mathf.Clamp01(m_triggerFloat / TriggerBreakThreshold);
+            if (m_triggerFloat <= TriggerResetThreshold)
             {
-                m_triggerFloat = m_hand.Input.TriggerFloat;
-                if (!m_isHammerCocked) m_hammerDALerp = Mathf.Clamp01(m_triggerFloat / TriggerBreakThreshold);
+                HasTriggerReset = true;
+                m_isSeerReady = true;
+            }
+            else if (m_triggerFloat >= TriggerBreakThreshold && HasTriggerReset && m_isSeerReady)
+            {
+                // A pull through the break cocks an uncocked hammer (double action) and fires.
+                CockHammer(false);
+                ReleaseSeer();
             }
             if (IsSlideLockHeldDown)
             {
