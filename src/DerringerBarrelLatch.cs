@@ -212,10 +212,10 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         
         Vector3 downVec = Vector3.down;
         Vector3 tangentAccel = Vector3.Cross(barrelWorldForward, downVec);
-        // The axis component of forward crossed with down acts as the gravity torque. Multiplying
-        // by the sign of the hinge range flips it when HingeValues.y is below x, so that it
-        // matches how m_currentAngle moves.
-        float gravityTorque = Vector3.Dot(worldAxis, tangentAccel) * Mathf.Sign(hingeValRange);
+        // The axis component of forward crossed with down acts as the gravity torque. It is in
+        // the hinge's own rotation sense, the one m_currentAngle moves in, whichever way
+        // HingeValues run.
+        float gravityTorque = Vector3.Dot(worldAxis, tangentAccel);
         
         float flickTorque = 0f;
         float jerkTorque = 0f;
@@ -232,11 +232,11 @@ public class DerringerBarrelLatch : FVRAlternateGrip
 
             Vector3 inertialReaction = -handAccel;
             Vector3 tangentInertial = Vector3.Cross(barrelWorldForward, inertialReaction);
-            jerkTorque = Vector3.Dot(worldAxis, tangentInertial) * Mathf.Sign(hingeValRange);
+            jerkTorque = Vector3.Dot(worldAxis, tangentInertial);
 
             // A twist of the frame hand about the hinge axis pushes the barrel the opposite way;
             // it is weighted by 50 before FlickSensitivity is applied.
-            flickTorque = -Vector3.Dot(worldAxis, handAngWorld) * Mathf.Sign(hingeValRange);
+            flickTorque = -Vector3.Dot(worldAxis, handAngWorld);
         }
 
         // For example, a gravity term of 0.5 gives 1400 at the default strength, while a flick

@@ -137,7 +137,7 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         // down, so gravity's pull about the hinge is zero when the barrel points vertically and
         // greatest when it is horizontal.
         Vector3 uprightReference = Vector3.Cross(currentForward, Vector3.down);
-        float targetUprightness = Vector3.Dot(worldHingeAxis, uprightReference) * Mathf.Sign(TargetFlaregun.RotOut);
+        float targetUprightness = Vector3.Dot(worldHingeAxis, uprightReference);
 
         float impulse = 0f;
         float pulseImpulse = 0f;
@@ -156,10 +156,10 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
             // Calculate impact torque on barrel lever
             Vector3 torque = Vector3.Cross(currentForward, -handAcc);
-            impulse = Vector3.Dot(worldHingeAxis, torque) * Mathf.Sign(TargetFlaregun.RotOut);
+            impulse = Vector3.Dot(worldHingeAxis, torque);
 
             // Wrist rotation snap damping
-            pulseImpulse = -Vector3.Dot(worldHingeAxis, handAngVel) * Mathf.Sign(TargetFlaregun.RotOut);
+            pulseImpulse = -Vector3.Dot(worldHingeAxis, handAngVel);
         }
 
         // 3. Resolve total angular velocity with gravity-driven closing drop

@@ -156,6 +156,17 @@ public class DerringerTests : Rig
         Assert.InRange(Hinge, 1f, 60f);
     }
 
+    [Fact]
+    public void D2_AHingeOpeningToNegativeValuesFallsOpenAlike()
+    {
+        gun.transform.rotation = Quaternion.AngleAxis(180f, Vector3.forward);
+        gun.HingeValues = new Vector2(0f, -60f);
+        WithLatch(grab: false);
+        KickOut();
+        Frames(90);
+        Assert.Equal(300f, Hinge, 3);
+    }
+
     private DerringerBarrelSwitcherHelper Switcher(List<bool> supportsDevice = null)
     {
         return Add<DerringerBarrelSwitcherHelper>(gun.gameObject, s =>
@@ -351,5 +362,16 @@ public class FlaregunTests : Rig
         Assert.Equal(Flaregun.HingeState.Closed, gun.m_hingeState);
         Assert.False(gun.Chamber.IsAccessible);
         Assert.Single(mainHand.Buzzes);
+    }
+
+    [Fact]
+    public void F2_AHingeOpeningToNegativeRotOutFallsOpenAlike()
+    {
+        gun.transform.rotation = Quaternion.AngleAxis(180f, Vector3.forward);
+        gun.RotOut = -60f;
+        handle.UseKinematicPhysics = true;
+        gun.m_hingeState = Flaregun.HingeState.Open;
+        Frames(90);
+        Assert.Equal(300f, Hinge, 3);
     }
 }
