@@ -76,8 +76,8 @@ public class DerringerBarrelLatch : FVRAlternateGrip
     private float m_currentAngle;
     private float m_angularVelocity;
     /// <summary>
-    /// The frame hand's velocity from the previous simulated frame, kept so that acceleration can
-    /// be taken as a finite difference.
+    /// The frame hand's velocity from the previous frame (zero with no frame hand), kept so that
+    /// acceleration can be taken as a finite difference.
     /// </summary>
     private Vector3 m_lastHandVel;
 
@@ -185,6 +185,10 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         {
             SimulateKinematicPhysics();
         }
+
+        // Recorded every frame, so the first simulated frame after the barrel was held or shut, or
+        // the frame hand was away, takes its difference from the frame before and not an old one.
+        m_lastHandVel = TargetDerringer.m_hand != null ? TargetDerringer.m_hand.Input.VelLinearWorld : Vector3.zero;
     }
 
     /// <summary>

@@ -115,6 +115,9 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
             // where it was left.
             SimulateKinematicPhysics();
         }
+        // Recorded every frame, so the first simulated frame after the barrel was held or shut, or
+        // the main hand was away, takes its difference from the frame before and not an old one.
+        m_lastHandVel = TargetFlaregun.m_hand != null ? TargetFlaregun.m_hand.Input.VelLinearWorld : Vector3.zero;
     }
 
     private void SimulateKinematicPhysics()
@@ -150,8 +153,8 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
             // Estimate linear hand acceleration
             Vector3 handAcc = (handVel - m_lastHandVel) / dt;
-            // This is stored only while the main hand is sampled, so the first sample after a gap
-            // is differenced against that older velocity.
+            // FVRUpdate also records it on every other frame, so this difference always spans one
+            // frame.
             m_lastHandVel = handVel;
 
             // Calculate impact torque on barrel lever

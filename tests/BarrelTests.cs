@@ -167,6 +167,20 @@ public class DerringerTests : Rig
         Assert.Equal(300f, Hinge, 3);
     }
 
+    [Fact]
+    public void D2_ABarrelLetGoWhileTheFrameHandMovesSteadilyGetsNoJerk()
+    {
+        WithLatch();
+        latch.GravityStrength = 0f;
+        KickOut();
+        Chord(0.5f);
+        frameHand.Input.VelLinearWorld = new Vector3(0f, 2f, 0f);
+        Frames(2);
+        latch.EndInteraction(latchHand);
+        Frames(1);
+        Assert.Equal(30f, Hinge, 3);
+    }
+
     private DerringerBarrelSwitcherHelper Switcher(List<bool> supportsDevice = null)
     {
         return Add<DerringerBarrelSwitcherHelper>(gun.gameObject, s =>
@@ -373,5 +387,19 @@ public class FlaregunTests : Rig
         gun.m_hingeState = Flaregun.HingeState.Open;
         Frames(90);
         Assert.Equal(300f, Hinge, 3);
+    }
+
+    [Fact]
+    public void F2_ABarrelLetGoWhileTheMainHandMovesSteadilyGetsNoKick()
+    {
+        handle.UseKinematicPhysics = true;
+        handle.GravityStrength = 0f;
+        gun.m_hingeState = Flaregun.HingeState.Open;
+        handle.BeginInteraction(offHand);
+        mainHand.Input.VelLinearWorld = new Vector3(0f, 2f, 0f);
+        Arc(30f);
+        handle.EndInteraction(offHand);
+        Frames(1);
+        Assert.Equal(30f, Hinge, 3);
     }
 }
