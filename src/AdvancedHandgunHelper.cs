@@ -392,6 +392,30 @@ public class AdvancedHandgunHelper : MonoBehaviour
         {
             // Single Action
             Handgun.TriggerBreakThreshold = 2.0f; // Block Handgun.cs from breaking the shot
+
+            // The first frame that finds the hammer cocked after an uncocked one is where a double
+            // action pull has cocked it; a trigger still at the break fires it at once.
+            if (FixDoubleActionSlapBug && !m_wasHammerCockedLastFrame)
+            {
+                if (GetIsHammerCocked())
+                {
+                    if (Handgun.Slide != null && Handgun.Slide.CurPos == HandgunSlide.SlidePos.Forward &&
+                        !Handgun.IsSafetyEngaged && !(Handgun.HasMagazineSafety && Handgun.Magazine == null))
+                    {
+                        // Force immediate execution if trigger is already over threshold
+                        float currentTrig = GetTriggerFloat();
+                        // Compares the Handgun's internal trigger value, not the controller value.
+                        // With the default 0.85 threshold it fires at 0.8075 or more.
+                        // A seer already released means this pull has fired.
+                        if (currentTrig >= DoubleActionBreakThreshold * 0.95f && GetIsSeerReady())
+                        {
+                            if (EnableDebugLogging) Debug.Log("[AdvancedHandgunHelper] Double Action slap condition detected. Discharging sear on current frame.");
+                            m_hasFiredThisPull = true;
+                            Handgun.ReleaseSeer();
+                        }
+                    }
+                }
+            }
             
             // After a break, no further shot comes until the trigger falls to resetFloat. That
             // re-arms the disconnector and the seer and plays the reset sound. With the defaults,
@@ -437,27 +461,6 @@ public class AdvancedHandgunHelper : MonoBehaviour
             if (triggerFloat <= resetFloat)
             {
                 m_hasFiredThisPull = false;
-            }
-
-            if (FixDoubleActionSlapBug && !m_wasHammerCockedLastFrame)
-            {
-                if (GetIsHammerCocked())
-                {
-                    if (Handgun.Slide != null && Handgun.Slide.CurPos == HandgunSlide.SlidePos.Forward &&
-                        !Handgun.IsSafetyEngaged && !(Handgun.HasMagazineSafety && Handgun.Magazine == null))
-                    {
-                        // Force immediate execution if trigger is already over threshold
-                        float currentTrig = GetTriggerFloat();
-                        // Compares the Handgun's internal trigger value, not the controller value.
-                        // With the default 0.85 threshold it fires at 0.8075 or more.
-                        if (currentTrig >= DoubleActionBreakThreshold * 0.95f)
-                        {
-                            if (EnableDebugLogging) Debug.Log("[AdvancedHandgunHelper] Double Action slap condition detected. Discharging sear on current frame.");
-                            m_hasFiredThisPull = true;
-                            Handgun.ReleaseSeer();
-                        }
-                    }
-                }
             }
         }
 
