@@ -402,7 +402,7 @@ public class DerringerBarrelLatch : FVRAlternateGrip
 
         if (TargetDerringer.m_hingeState == Derringer.HingeState.Closed)
         {
-            TargetDerringer.AltGrip = this;
+            if (TargetDerringer.m_hand != null && TargetDerringer.m_hand != hand) TargetDerringer.AltGrip = this;
             base.FunctionalityEnabled = true;
             SetChambersAccessible(false);
             return;
