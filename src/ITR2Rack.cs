@@ -309,7 +309,7 @@ public class ITR2Rack : MonoBehaviour
 
 	private void UnfreezeObject(FVRPhysicalObject physObj)
 	{
-		if ((Object)(object)physObj == (Object)null)
+		if ((Object)(object)physObj == (Object)null || !_frozenObjects.Contains(physObj))
 		{
 			return;
 		}
