@@ -77,7 +77,7 @@ public class StreamlineDecocker : MonoBehaviour
 			case EStreamlineInputType.AXButton:
 				return hand.Input.AXButtonPressed;
 			case EStreamlineInputType.BYButton:
-				return hand.Input.BYButtonDown;
+				return hand.Input.BYButtonPressed;
 			default:
 				return false;
 			}
