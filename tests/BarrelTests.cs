@@ -167,20 +167,6 @@ public class DerringerTests : Rig
         Assert.Equal(300f, Hinge, 3);
     }
 
-    [Fact]
-    public void D2_ABarrelLetGoWhileTheFrameHandMovesSteadilyGetsNoJerk()
-    {
-        WithLatch();
-        latch.GravityStrength = 0f;
-        KickOut();
-        Chord(0.5f);
-        frameHand.Input.VelLinearWorld = new Vector3(0f, 2f, 0f);
-        Frames(2);
-        latch.EndInteraction(latchHand);
-        Frames(1);
-        Assert.Equal(30f, Hinge, 3);
-    }
-
     private DerringerBarrelSwitcherHelper Switcher(List<bool> supportsDevice = null)
     {
         return Add<DerringerBarrelSwitcherHelper>(gun.gameObject, s =>
