@@ -153,8 +153,8 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
             // Estimate linear hand acceleration
             Vector3 handAcc = (handVel - m_lastHandVel) / dt;
-            // FVRUpdate also records it on every other frame, so this difference always spans one
-            // frame.
+            // FVRUpdate records it again at the end of every frame, simulated or not, so this
+            // difference always spans one frame.
             m_lastHandVel = handVel;
 
             // Calculate impact torque on barrel lever
