@@ -24,17 +24,17 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
 	private void Awake()
 	{
 		// Strips the "(Clone)" suffix that Instantiate adds. The same step is repeated in Start.
-		if (((Object)((Component)this).gameObject).name.Contains("(Clone)"))
+		if (gameObject.name.Contains("(Clone)"))
 		{
-			((Object)((Component)this).gameObject).name = ((Object)((Component)this).gameObject).name.Replace("(Clone)", "");
+			gameObject.name = gameObject.name.Replace("(Clone)", "");
 			if (debug)
 			{
-				Debug.Log((object)("QuickBeltAreaVaultFixer: Sanitized GameObject name to '" + ((Object)((Component)this).gameObject).name + "'."));
+				Debug.Log("QuickBeltAreaVaultFixer: Sanitized GameObject name to '" + gameObject.name + "'.");
 			}
 		}
-		if ((Object)(object)targetArea == (Object)null)
+		if (targetArea == null)
 		{
-			targetArea = ((Component)this).GetComponent<QuickBeltArea>();
+			targetArea = GetComponent<QuickBeltArea>();
 		}
 		// Reads a private field by reflection. If it is not found, LateUpdate does nothing.
 		_dictField = typeof(QuickBeltArea).GetField("_subQBSlotsDictionary", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -42,15 +42,15 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
 
 	private void Start()
 	{
-		if (((Object)((Component)this).gameObject).name.Contains("(Clone)"))
+		if (gameObject.name.Contains("(Clone)"))
 		{
-			((Object)((Component)this).gameObject).name = ((Object)((Component)this).gameObject).name.Replace("(Clone)", "");
+			gameObject.name = gameObject.name.Replace("(Clone)", "");
 		}
 	}
 
 	private void LateUpdate()
 	{
-		if ((Object)(object)targetArea == (Object)null || _dictField == null)
+		if (targetArea == null || _dictField == null)
 		{
 			return;
 		}
@@ -66,30 +66,18 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
 		// Slots are collected first and written after, because changing a dictionary during
 		// enumeration invalidates the enumerator.
 		List<FVRQuickBeltSlot> list = null;
-		IEnumerator enumerator = _subQBSlotsDict.GetEnumerator();
-		try
+		foreach (DictionaryEntry dictionaryEntry in _subQBSlotsDict)
 		{
-			while (enumerator.MoveNext())
+			FVRQuickBeltSlot slot = dictionaryEntry.Key as FVRQuickBeltSlot;
+			FVRPhysicalObject storedObj = dictionaryEntry.Value as FVRPhysicalObject;
+			// Matches a slot that holds an object while its dictionary entry is null.
+			if (slot != null && slot.CurObject != null && storedObj == null)
 			{
-				DictionaryEntry dictionaryEntry = (DictionaryEntry)enumerator.Current;
-				FVRQuickBeltSlot slot = dictionaryEntry.Key as FVRQuickBeltSlot;
-				FVRPhysicalObject storedObj = dictionaryEntry.Value as FVRPhysicalObject;
-				// Matches a slot that holds an object while its dictionary entry is null.
-				if ((Object)(object)slot != (Object)null && (Object)(object)slot.CurObject != (Object)null && (Object)(object)storedObj == (Object)null)
+				if (list == null)
 				{
-					if (list == null)
-					{
-						list = new List<FVRQuickBeltSlot>();
-					}
-					list.Add(slot);
+					list = new List<FVRQuickBeltSlot>();
 				}
-			}
-		}
-		finally
-		{
-			if (enumerator is System.IDisposable disposable)
-			{
-				disposable.Dispose();
+				list.Add(slot);
 			}
 		}
 		if (list == null)
@@ -100,13 +88,13 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
 		{
 			FVRQuickBeltSlot slot = list[i];
 			FVRPhysicalObject curObject = slot.CurObject;
-			_subQBSlotsDict[(object)slot] = curObject;
+			_subQBSlotsDict[slot] = curObject;
 			// Snaps the object onto the slot and clears its velocity so it does not drift off.
-			if (snapObjectsOnLoad && (Object)(object)curObject != (Object)null)
+			if (snapObjectsOnLoad && curObject != null)
 			{
-				((Component)curObject).transform.position = ((Component)slot).transform.position;
-				((Component)curObject).transform.rotation = ((Component)slot).transform.rotation;
-				if ((Object)(object)curObject.RootRigidbody != (Object)null)
+				curObject.transform.position = slot.transform.position;
+				curObject.transform.rotation = slot.transform.rotation;
+				if (curObject.RootRigidbody != null)
 				{
 					curObject.RootRigidbody.velocity = Vector3.zero;
 					curObject.RootRigidbody.angularVelocity = Vector3.zero;
@@ -114,7 +102,7 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
 			}
 			if (debug)
 			{
-				Debug.Log((object)("QuickBeltAreaVaultFixer: Successfully synced and snapped unvaulted object '" + ((Object)curObject).name + "' into slot '" + ((Object)slot).name + "'."));
+				Debug.Log("QuickBeltAreaVaultFixer: Successfully synced and snapped unvaulted object '" + curObject.name + "' into slot '" + slot.name + "'.");
 			}
 		}
 	}
