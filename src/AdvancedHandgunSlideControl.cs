@@ -80,28 +80,28 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 	public override void Awake()
 	{
 		base.Awake();
-		if ((Object)(object)Handgun == (Object)null)
+		if (Handgun == null)
 		{
-			Handgun = ((Component)this).GetComponentInParent<Handgun>();
+			Handgun = GetComponentInParent<Handgun>();
 		}
-		if ((Object)(object)Slide == (Object)null && (Object)(object)Handgun != (Object)null)
+		if (Slide == null && Handgun != null)
 		{
 			Slide = Handgun.Slide;
 		}
-		if ((Object)(object)Helper == (Object)null && (Object)(object)Handgun != (Object)null)
+		if (Helper == null && Handgun != null)
 		{
-			Helper = ((Component)Handgun).GetComponent<AdvancedHandgunHelper>();
+			Helper = Handgun.GetComponent<AdvancedHandgunHelper>();
 		}
 		// The private methods are preferred. If they are absent, the private flag is written
 		// directly instead.
 		m_engageMethod = typeof(Handgun).GetMethod("EngageSlideLockMechanism", BindingFlags.Instance | BindingFlags.NonPublic);
 		m_disengageMethod = typeof(Handgun).GetMethod("DisEngageSlideLockMechanism", BindingFlags.Instance | BindingFlags.NonPublic);
 		m_slideLockEngagedField = typeof(Handgun).GetField("m_isSlideLockMechanismEngaged", BindingFlags.Instance | BindingFlags.NonPublic);
-		if (EnableHushPuppyLock && (Object)(object)Handgun != (Object)null)
+		if (EnableHushPuppyLock && Handgun != null)
 		{
 			Handgun.HasSlideLockFunctionality = true;
 		}
-		if ((Object)(object)TextRoot != (Object)null)
+		if (TextRoot != null)
 		{
 			TextRoot.SetActive(false);
 		}
@@ -129,7 +129,7 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 			if (m_textTimer <= 0f)
 			{
 				m_textVisible = false;
-				if ((Object)(object)TextRoot != (Object)null)
+				if (TextRoot != null)
 				{
 					TextRoot.SetActive(false);
 				}
@@ -152,17 +152,17 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 
 	public bool ToggleSlideLock()
 	{
-		if ((Object)(object)Handgun == (Object)null)
+		if (Handgun == null)
 		{
 			return false;
 		}
 		// Toggling is refused unless the slide is fully forward. The method returns false then,
 		// and also when there is no handgun.
-		if ((Object)(object)Slide != (Object)null && Slide.CurPos != HandgunSlide.SlidePos.Forward)
+		if (Slide != null && Slide.CurPos != HandgunSlide.SlidePos.Forward)
 		{
 			if (EnableDebugLogging)
 			{
-				Debug.Log((object)"[AdvancedHandgunSlideControl] Cannot toggle slide lock: Slide is out of battery.");
+				Debug.Log("[AdvancedHandgunSlideControl] Cannot toggle slide lock: Slide is out of battery.");
 			}
 			return false;
 		}
@@ -172,7 +172,7 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 
 	public void SetSlideLockState(bool locked)
 	{
-		if ((Object)(object)Handgun != (Object)null)
+		if (Handgun != null)
 		{
 			if (locked)
 			{
@@ -193,23 +193,23 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 			{
 				m_slideLockEngagedField.SetValue(Handgun, false);
 			}
-			if ((object)AudEvent_Switch != null)
+			if (AudEvent_Switch != null)
 			{
-				((FVRFireArm)Handgun).PlayAudioAsHandling(AudEvent_Switch, ((Component)this).transform.position);
+				Handgun.PlayAudioAsHandling(AudEvent_Switch, transform.position);
 			}
 			// The lever and text show the requested state and are not re-read from the handgun.
 			UpdateVisual(locked);
 			ShowText(locked ? TextLocked : TextUnlocked);
 			if (EnableDebugLogging)
 			{
-				Debug.Log((object)("[AdvancedHandgunSlideControl] Slide lock mechanism state set to: " + (locked ? "ENGAGED" : "DISENGAGED")));
+				Debug.Log("[AdvancedHandgunSlideControl] Slide lock mechanism state set to: " + (locked ? "ENGAGED" : "DISENGAGED"));
 			}
 		}
 	}
 
 	public bool GetIsSlideLockEngaged()
 	{
-		if ((Object)(object)Handgun != (Object)null)
+		if (Handgun != null)
 		{
 			return Handgun.IsSLideLockMechanismEngaged;
 		}
@@ -225,9 +225,9 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 			m_settingIndex = 0;
 		}
 		ApplySetting(m_settingIndex);
-		if ((object)AudEvent_Switch != null && (Object)(object)Handgun != (Object)null)
+		if (AudEvent_Switch != null && Handgun != null)
 		{
-			((FVRFireArm)Handgun).PlayAudioAsHandling(AudEvent_Switch, ((Component)this).transform.position);
+			Handgun.PlayAudioAsHandling(AudEvent_Switch, transform.position);
 		}
 		ShowText(Settings[m_settingIndex].SettingName);
 	}
@@ -238,12 +238,12 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 	private void ApplySetting(int i)
 	{
 		SlideControlSetting slideControlSetting = Settings[i];
-		if ((Object)(object)ControlGeo != (Object)null && (Object)(object)Handgun != (Object)null)
+		if (ControlGeo != null && Handgun != null)
 		{
-			((FVRPhysicalObject)Handgun).SetAnimatedComponent(ControlGeo, slideControlSetting.SelectorPosition, InterpStyle, Axis);
+			Handgun.SetAnimatedComponent(ControlGeo, slideControlSetting.SelectorPosition, InterpStyle, Axis);
 		}
 		// Preset values are written straight onto the slide and replace whatever it had.
-		if (!((Object)(object)Slide == (Object)null))
+		if (Slide != null)
 		{
 			Slide.Speed_Forward = slideControlSetting.ForwardSpeed;
 			Slide.Speed_Rearward = slideControlSetting.RearwardSpeed;
@@ -254,18 +254,17 @@ public class AdvancedHandgunSlideControl : FVRInteractiveObject
 
 	public void UpdateVisual(bool locked)
 	{
-		if ((Object)(object)ControlGeo != (Object)null && (Object)(object)Handgun != (Object)null)
+		if (ControlGeo != null && Handgun != null)
 		{
-			float num = (locked ? VisualLockedPosition : VisualUnlockedPosition);
-			((FVRPhysicalObject)Handgun).SetAnimatedComponent(ControlGeo, num, InterpStyle, Axis);
+			Handgun.SetAnimatedComponent(ControlGeo, locked ? VisualLockedPosition : VisualUnlockedPosition, InterpStyle, Axis);
 		}
 	}
 
 	private void ShowText(string message)
 	{
-		if (!((Object)(object)TextRoot == (Object)null))
+		if (TextRoot != null)
 		{
-			if ((Object)(object)TextField != (Object)null)
+			if (TextField != null)
 			{
 				TextField.text = message;
 			}
