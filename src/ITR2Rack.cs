@@ -50,26 +50,26 @@ public class ITR2Rack : MonoBehaviour
 		// Root lookup order is the parent physical object, then the parent rigidbody, then the
 		// hierarchy root. Stored offsets are relative to this transform, so pinned items follow it
 		// when the rack moves.
-		_rackPhysObj = ((Component)this).GetComponentInParent<FVRPhysicalObject>();
-		_rackRootRigidbody = ((Component)this).GetComponentInParent<Rigidbody>();
-		if ((Object)(object)_rackPhysObj != (Object)null)
+		_rackPhysObj = GetComponentInParent<FVRPhysicalObject>();
+		_rackRootRigidbody = GetComponentInParent<Rigidbody>();
+		if (_rackPhysObj != null)
 		{
-			_rackRootTransform = ((Component)_rackPhysObj).transform;
+			_rackRootTransform = _rackPhysObj.transform;
 		}
-		else if ((Object)(object)_rackRootRigidbody != (Object)null)
+		else if (_rackRootRigidbody != null)
 		{
-			_rackRootTransform = ((Component)_rackRootRigidbody).transform;
+			_rackRootTransform = _rackRootRigidbody.transform;
 		}
 		else
 		{
-			_rackRootTransform = ((Component)this).transform.root;
+			_rackRootTransform = transform.root;
 		}
 		CacheRackColliders();
 	}
 
 	private void Start()
 	{
-		if ((Object)(object)HoverGeo != (Object)null)
+		if (HoverGeo != null)
 		{
 			HoverGeo.SetActive(false);
 		}
@@ -80,14 +80,14 @@ public class ITR2Rack : MonoBehaviour
 		_rackColliders.Clear();
 		// The true argument includes inactive children, so colliders enabled later are still
 		// covered.
-		Collider[] componentsInChildren = ((Component)_rackRootTransform).GetComponentsInChildren<Collider>(true);
-		for (int i = 0; i < componentsInChildren.Length; i++)
+		Collider[] colliders = _rackRootTransform.GetComponentsInChildren<Collider>(true);
+		for (int i = 0; i < colliders.Length; i++)
 		{
 			// Only solid colliders are kept, because only these get collision ignores against
 			// pinned items.
-			if ((Object)(object)componentsInChildren[i] != (Object)null && !componentsInChildren[i].isTrigger && !_rackColliders.Contains(componentsInChildren[i]))
+			if (colliders[i] != null && !colliders[i].isTrigger && !_rackColliders.Contains(colliders[i]))
 			{
-				_rackColliders.Add(componentsInChildren[i]);
+				_rackColliders.Add(colliders[i]);
 			}
 		}
 	}
@@ -102,7 +102,7 @@ public class ITR2Rack : MonoBehaviour
 			FVRPhysicalObject trackedObj = _trackedObjects[i];
 			// Destroyed or deactivated items are purged from all four collections so no stale keys
 			// remain.
-			if ((Object)(object)trackedObj == (Object)null || !((Component)trackedObj).gameObject.activeInHierarchy)
+			if (trackedObj == null || !trackedObj.gameObject.activeInHierarchy)
 			{
 				_trackedObjects.RemoveAt(i);
 				_frozenObjects.Remove(trackedObj);
@@ -110,7 +110,7 @@ public class ITR2Rack : MonoBehaviour
 				_storedItemOffsets.Remove(trackedObj);
 				continue;
 			}
-			bool isHeld = ((FVRInteractiveObject)trackedObj).IsHeld;
+			bool isHeld = trackedObj.IsHeld;
 			bool wasHeld = false;
 			_wasHeldState.TryGetValue(trackedObj, out wasHeld);
 			// Acts only on held-state edges. A release inside the rack pins the item with a fresh
@@ -129,9 +129,9 @@ public class ITR2Rack : MonoBehaviour
 			{
 				anyHeld = true;
 				// The hand on the first held item found is the one that gets the buzz.
-				if ((Object)(object)holdingHand == (Object)null)
+				if (holdingHand == null)
 				{
-					holdingHand = ((FVRInteractiveObject)trackedObj).m_hand;
+					holdingHand = trackedObj.m_hand;
 				}
 			}
 		}
@@ -139,28 +139,28 @@ public class ITR2Rack : MonoBehaviour
 		// stays inside.
 		if (anyHeld && !_hasHeldItemInside)
 		{
-			if ((Object)(object)HoverGeo != (Object)null)
+			if (HoverGeo != null)
 			{
 				HoverGeo.SetActive(true);
 			}
-			if (useHapticBuzzOnApproach && (Object)(object)holdingHand != (Object)null)
+			if (useHapticBuzzOnApproach && holdingHand != null)
 			{
 				holdingHand.Buzz(holdingHand.Buzzer.Buzz_OnHoverInventorySlot);
 			}
 			if (debug)
 			{
-				Debug.Log((object)"ITR2Rack: Held item entered the rack - showing indicator.");
+				Debug.Log("ITR2Rack: Held item entered the rack - showing indicator.");
 			}
 		}
 		else if (!anyHeld && _hasHeldItemInside)
 		{
-			if ((Object)(object)HoverGeo != (Object)null)
+			if (HoverGeo != null)
 			{
 				HoverGeo.SetActive(false);
 			}
 			if (debug)
 			{
-				Debug.Log((object)"ITR2Rack: No held item inside - hiding indicator.");
+				Debug.Log("ITR2Rack: No held item inside - hiding indicator.");
 			}
 		}
 		_hasHeldItemInside = anyHeld;
@@ -180,7 +180,7 @@ public class ITR2Rack : MonoBehaviour
 
 	private void UpdateFrozenObjectTransforms()
 	{
-		if ((Object)(object)_rackRootTransform == (Object)null)
+		if (_rackRootTransform == null)
 		{
 			return;
 		}
@@ -188,33 +188,33 @@ public class ITR2Rack : MonoBehaviour
 		{
 			FVRPhysicalObject frozenObj = _frozenObjects[i];
 			// Skips held items and items with no stored offset.
-			if (!((Object)(object)frozenObj != (Object)null) || ((FVRInteractiveObject)frozenObj).IsHeld || !_storedItemOffsets.ContainsKey(frozenObj))
+			if (frozenObj == null || frozenObj.IsHeld || !_storedItemOffsets.ContainsKey(frozenObj))
 			{
 				continue;
 			}
 			// Converts the offset back to world space. Example: with the rack at unit scale yawed
 			// 90 degrees, a local offset of (1,0,0) lands at the rack position plus (0,0,-1).
 			StoredItemTransform storedItemTransform = _storedItemOffsets[frozenObj];
-			((Component)frozenObj).transform.position = _rackRootTransform.TransformPoint(storedItemTransform.localPosition);
-			((Component)frozenObj).transform.rotation = _rackRootTransform.rotation * storedItemTransform.localRotation;
+			frozenObj.transform.position = _rackRootTransform.TransformPoint(storedItemTransform.localPosition);
+			frozenObj.transform.rotation = _rackRootTransform.rotation * storedItemTransform.localRotation;
 		}
 	}
 
 	private void OnTriggerEnter(Collider other)
 	{
-		if ((Object)(object)other == (Object)null)
+		if (other == null)
 		{
 			return;
 		}
 		// Prefers the collider's rigidbody, so every child collider of one item maps to the same
 		// object. The Contains check below then drops repeat enters.
-		FVRPhysicalObject physObj = (((Object)(object)other.attachedRigidbody != (Object)null) ? ((Component)other.attachedRigidbody).GetComponent<FVRPhysicalObject>() : ((Component)other).GetComponentInParent<FVRPhysicalObject>());
-		if ((Object)(object)physObj == (Object)null || (Object)(object)physObj == (Object)(object)_rackPhysObj)
+		FVRPhysicalObject physObj = other.attachedRigidbody != null ? other.attachedRigidbody.GetComponent<FVRPhysicalObject>() : other.GetComponentInParent<FVRPhysicalObject>();
+		if (physObj == null || physObj == _rackPhysObj)
 		{
 			return;
 		}
 		// Ignores anything sharing the rack's rigidbody, meaning parts of the rack itself.
-		if ((Object)(object)physObj.RootRigidbody != (Object)null && (Object)(object)physObj.RootRigidbody == (Object)(object)_rackRootRigidbody)
+		if (physObj.RootRigidbody != null && physObj.RootRigidbody == _rackRootRigidbody)
 		{
 			return;
 		}
@@ -223,47 +223,47 @@ public class ITR2Rack : MonoBehaviour
 			return;
 		}
 		_trackedObjects.Add(physObj);
-		_wasHeldState[physObj] = ((FVRInteractiveObject)physObj).IsHeld;
+		_wasHeldState[physObj] = physObj.IsHeld;
 		// When the flag is set, any unheld item entering is pinned immediately, not only at scene
 		// start. Held items are pinned on release by Update.
-		if (freezeOnSceneStart && !((FVRInteractiveObject)physObj).IsHeld)
+		if (freezeOnSceneStart && !physObj.IsHeld)
 		{
 			FreezeObject(physObj);
 		}
 		if (debug)
 		{
-			Debug.Log((object)("ITR2Rack: Object '" + ((Object)physObj).name + "' entered rack volume."));
+			Debug.Log("ITR2Rack: Object '" + physObj.name + "' entered rack volume.");
 		}
 	}
 
 	private void OnTriggerExit(Collider other)
 	{
-		if ((Object)(object)other == (Object)null)
+		if (other == null)
 		{
 			return;
 		}
-		FVRPhysicalObject physObj = (((Object)(object)other.attachedRigidbody != (Object)null) ? ((Component)other.attachedRigidbody).GetComponent<FVRPhysicalObject>() : ((Component)other).GetComponentInParent<FVRPhysicalObject>());
+		FVRPhysicalObject physObj = other.attachedRigidbody != null ? other.attachedRigidbody.GetComponent<FVRPhysicalObject>() : other.GetComponentInParent<FVRPhysicalObject>();
 		// Pinned items are not forgotten on exit. Only unpinned ones are removed here.
-		if (!((Object)(object)physObj == (Object)null) && !((Object)(object)physObj == (Object)(object)_rackPhysObj) && _trackedObjects.Contains(physObj) && !_frozenObjects.Contains(physObj))
+		if (physObj != null && physObj != _rackPhysObj && _trackedObjects.Contains(physObj) && !_frozenObjects.Contains(physObj))
 		{
 			_trackedObjects.Remove(physObj);
 			_wasHeldState.Remove(physObj);
 			_storedItemOffsets.Remove(physObj);
 			if (debug)
 			{
-				Debug.Log((object)("ITR2Rack: Object '" + ((Object)physObj).name + "' exited rack volume."));
+				Debug.Log("ITR2Rack: Object '" + physObj.name + "' exited rack volume.");
 			}
 		}
 	}
 
 	private void FreezeObject(FVRPhysicalObject physObj)
 	{
-		if ((Object)(object)physObj == (Object)null || (Object)(object)physObj == (Object)(object)_rackPhysObj)
+		if (physObj == null || physObj == _rackPhysObj)
 		{
 			return;
 		}
 		physObj.SetIsKinematicLocked(true);
-		if ((Object)(object)physObj.RootRigidbody != (Object)null)
+		if (physObj.RootRigidbody != null)
 		{
 			// Velocities are cleared before the switch to kinematic so no motion carries over.
 			// detectCollisions stays on so the item keeps reporting contacts and trigger events.
@@ -277,7 +277,7 @@ public class ITR2Rack : MonoBehaviour
 			for (int i = 0; i < physObj.DependantRBs.Length; i++)
 			{
 				Rigidbody dependantRb = physObj.DependantRBs[i];
-				if ((Object)(object)dependantRb != (Object)null)
+				if (dependantRb != null)
 				{
 					dependantRb.velocity = Vector3.zero;
 					dependantRb.angularVelocity = Vector3.zero;
@@ -288,28 +288,27 @@ public class ITR2Rack : MonoBehaviour
 		StoredItemTransform storedItemTransform = new StoredItemTransform();
 		// The offset is captured at freeze time, so each release inside the rack sets a new
 		// resting pose.
-		storedItemTransform.localPosition = _rackRootTransform.InverseTransformPoint(((Component)physObj).transform.position);
-		storedItemTransform.localRotation = Quaternion.Inverse(_rackRootTransform.rotation) * ((Component)physObj).transform.rotation;
-		StoredItemTransform value = storedItemTransform;
-		_storedItemOffsets[physObj] = value;
+		storedItemTransform.localPosition = _rackRootTransform.InverseTransformPoint(physObj.transform.position);
+		storedItemTransform.localRotation = Quaternion.Inverse(_rackRootTransform.rotation) * physObj.transform.rotation;
+		_storedItemOffsets[physObj] = storedItemTransform;
 		SetCollisionIgnores(physObj, ignore: true);
 		if (!_frozenObjects.Contains(physObj))
 		{
 			_frozenObjects.Add(physObj);
 		}
-		if ((object)lockSound != null)
+		if (lockSound != null)
 		{
-			SM.PlayCoreSound(FVRPooledAudioType.GenericClose, lockSound, ((Component)physObj).transform.position);
+			SM.PlayCoreSound(FVRPooledAudioType.GenericClose, lockSound, physObj.transform.position);
 		}
 		if (debug)
 		{
-			Debug.Log((object)("ITR2Rack: Froze '" + ((Object)physObj).name + "'."));
+			Debug.Log("ITR2Rack: Froze '" + physObj.name + "'.");
 		}
 	}
 
 	private void UnfreezeObject(FVRPhysicalObject physObj)
 	{
-		if ((Object)(object)physObj == (Object)null || !_frozenObjects.Contains(physObj))
+		if (physObj == null || !_frozenObjects.Contains(physObj))
 		{
 			return;
 		}
@@ -317,7 +316,7 @@ public class ITR2Rack : MonoBehaviour
 		// ignores set up with the other pinned items are restored.
 		SetCollisionIgnores(physObj, ignore: false);
 		physObj.SetIsKinematicLocked(false);
-		if ((Object)(object)physObj.RootRigidbody != (Object)null)
+		if (physObj.RootRigidbody != null)
 		{
 			physObj.RootRigidbody.isKinematic = false;
 		}
@@ -326,7 +325,7 @@ public class ITR2Rack : MonoBehaviour
 			for (int i = 0; i < physObj.DependantRBs.Length; i++)
 			{
 				Rigidbody dependantRb = physObj.DependantRBs[i];
-				if ((Object)(object)dependantRb != (Object)null)
+				if (dependantRb != null)
 				{
 					dependantRb.isKinematic = false;
 				}
@@ -334,13 +333,13 @@ public class ITR2Rack : MonoBehaviour
 		}
 		_frozenObjects.Remove(physObj);
 		_storedItemOffsets.Remove(physObj);
-		if ((object)grabSound != null)
+		if (grabSound != null)
 		{
-			SM.PlayCoreSound(FVRPooledAudioType.GenericClose, grabSound, ((Component)physObj).transform.position);
+			SM.PlayCoreSound(FVRPooledAudioType.GenericClose, grabSound, physObj.transform.position);
 		}
 		if (debug)
 		{
-			Debug.Log((object)("ITR2Rack: Unfroze '" + ((Object)physObj).name + "'."));
+			Debug.Log("ITR2Rack: Unfroze '" + physObj.name + "'.");
 		}
 	}
 
@@ -352,22 +351,22 @@ public class ITR2Rack : MonoBehaviour
 	/// </summary>
 	private void SetCollisionIgnores(FVRPhysicalObject physObj, bool ignore)
 	{
-		if ((Object)(object)physObj == (Object)null)
+		if (physObj == null)
 		{
 			return;
 		}
-		Collider[] itemColliders = ((Component)physObj).GetComponentsInChildren<Collider>(true);
+		Collider[] itemColliders = physObj.GetComponentsInChildren<Collider>(true);
 		for (int i = 0; i < _rackColliders.Count; i++)
 		{
 			Collider rackCollider = _rackColliders[i];
-			if ((Object)(object)rackCollider == (Object)null)
+			if (rackCollider == null)
 			{
 				continue;
 			}
 			for (int j = 0; j < itemColliders.Length; j++)
 			{
 				Collider itemCollider = itemColliders[j];
-				if (!((Object)(object)itemCollider == (Object)null) && !itemCollider.isTrigger)
+				if (itemCollider != null && !itemCollider.isTrigger)
 				{
 					Physics.IgnoreCollision(rackCollider, itemCollider, ignore);
 				}
@@ -376,22 +375,22 @@ public class ITR2Rack : MonoBehaviour
 		for (int k = 0; k < _frozenObjects.Count; k++)
 		{
 			FVRPhysicalObject otherObj = _frozenObjects[k];
-			if ((Object)(object)otherObj == (Object)null || (Object)(object)otherObj == (Object)(object)physObj)
+			if (otherObj == null || otherObj == physObj)
 			{
 				continue;
 			}
-			Collider[] otherColliders = ((Component)otherObj).GetComponentsInChildren<Collider>(true);
+			Collider[] otherColliders = otherObj.GetComponentsInChildren<Collider>(true);
 			for (int l = 0; l < itemColliders.Length; l++)
 			{
 				Collider itemCollider = itemColliders[l];
-				if ((Object)(object)itemCollider == (Object)null || itemCollider.isTrigger)
+				if (itemCollider == null || itemCollider.isTrigger)
 				{
 					continue;
 				}
 				for (int m = 0; m < otherColliders.Length; m++)
 				{
 					Collider otherCollider = otherColliders[m];
-					if (!((Object)(object)otherCollider == (Object)null) && !otherCollider.isTrigger)
+					if (otherCollider != null && !otherCollider.isTrigger)
 					{
 						Physics.IgnoreCollision(itemCollider, otherCollider, ignore);
 					}
@@ -406,7 +405,7 @@ public class ITR2Rack : MonoBehaviour
 		// physics when the rack goes away.
 		for (int i = _frozenObjects.Count - 1; i >= 0; i--)
 		{
-			if ((Object)(object)_frozenObjects[i] != (Object)null)
+			if (_frozenObjects[i] != null)
 			{
 				UnfreezeObject(_frozenObjects[i]);
 			}
@@ -416,7 +415,7 @@ public class ITR2Rack : MonoBehaviour
 		_wasHeldState.Clear();
 		_storedItemOffsets.Clear();
 		_rackColliders.Clear();
-		if ((Object)(object)HoverGeo != (Object)null)
+		if (HoverGeo != null)
 		{
 			HoverGeo.SetActive(false);
 		}
