@@ -82,12 +82,12 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
             // otherwise the link is dropped.
             if (TargetFlaregun.m_hand != null && TargetFlaregun.m_hand != m_hand)
             {
-                if (TargetFlaregun.AltGrip != (FVRAlternateGrip)this)
+                if (TargetFlaregun.AltGrip != this)
                 {
                     TargetFlaregun.AltGrip = this;
                 }
             }
-            else if (TargetFlaregun.AltGrip == (FVRAlternateGrip)this)
+            else if (TargetFlaregun.AltGrip == this)
             {
                 TargetFlaregun.AltGrip = null;
             }
@@ -130,7 +130,7 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         Vector3 localAxis = GetAxisVector(TargetFlaregun.HingeAxis);
         Vector3 worldHingeAxis = parent.TransformDirection(localAxis);
 
-        // 1. Calculate barrel normal upright plane reference
+        // 1. Gravity's pull about the hinge
         Quaternion spin = Quaternion.AngleAxis(m_currentAngle, worldHingeAxis);
         // Rotating the firearm's forward by the current hinge angle gives the barrel's present
         // direction.
@@ -139,11 +139,11 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         // The magnitude of this cross is the sine of the angle between the barrel and straight
         // down, so gravity's pull about the hinge is zero when the barrel points vertically and
         // greatest when it is horizontal.
-        Vector3 uprightReference = Vector3.Cross(currentForward, Vector3.down);
-        float targetUprightness = Vector3.Dot(worldHingeAxis, uprightReference);
+        Vector3 tangentAccel = Vector3.Cross(currentForward, Vector3.down);
+        float gravityTorque = Vector3.Dot(worldHingeAxis, tangentAccel);
 
-        float impulse = 0f;
-        float pulseImpulse = 0f;
+        float jerkTorque = 0f;
+        float flickTorque = 0f;
 
         // 2. If being held by main hand, sample swing torque and linear wrist snapback
         if (TargetFlaregun.m_hand != null)
@@ -159,14 +159,14 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
             // Calculate impact torque on barrel lever
             Vector3 torque = Vector3.Cross(currentForward, -handAcc);
-            impulse = Vector3.Dot(worldHingeAxis, torque);
+            jerkTorque = Vector3.Dot(worldHingeAxis, torque);
 
-            // Wrist rotation snap damping
-            pulseImpulse = -Vector3.Dot(worldHingeAxis, handAngVel);
+            // A twist of the wrist about the hinge pushes the barrel the opposite way
+            flickTorque = -Vector3.Dot(worldHingeAxis, handAngVel);
         }
 
         // 3. Resolve total angular velocity with gravity-driven closing drop
-        float angularAccel = (targetUprightness * GravityStrength) + (impulse + (pulseImpulse * 50f)) * FlickSensitivity;
+        float angularAccel = (gravityTorque * GravityStrength) + (jerkTorque + (flickTorque * 50f)) * FlickSensitivity;
         m_angularVelocity += angularAccel * dt;
 
         // Viscous rotational drag/damping
@@ -175,7 +175,7 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
         // Integrate angle
         m_currentAngle += m_angularVelocity * dt;
 
-        // 4. Resolve stops for yaw and pitch (bidirectional safety)
+        // 4. Resolve the closed and open stops, whichever way RotOut points
         float rotOut = TargetFlaregun.RotOut;
         float minAngle = Mathf.Min(0f, rotOut);
         float maxAngle = Mathf.Max(0f, rotOut);
@@ -409,10 +409,10 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
                 // The hand is projected into the hinge's plane and measured from the parent's
                 // forward, then clamped between closed and RotOut whichever way RotOut points.
-                Vector3 localToHinge = hand.Input.Pos - TargetFlaregun.Hinge.position;
-                localToHinge = Vector3.ProjectOnPlane(localToHinge, worldHingeAxis);
+                Vector3 hingeToHand = hand.Input.Pos - TargetFlaregun.Hinge.position;
+                hingeToHand = Vector3.ProjectOnPlane(hingeToHand, worldHingeAxis);
 
-                float worldSignedAngle = GetSignedAngle(localToHinge, parent.forward, worldHingeAxis);
+                float worldSignedAngle = GetSignedAngle(hingeToHand, parent.forward, worldHingeAxis);
 
                 float rotOut = TargetFlaregun.RotOut;
                 if (rotOut >= 0f)
