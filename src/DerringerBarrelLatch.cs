@@ -102,7 +102,7 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             Transform parent = TargetDerringer.Hinge.parent;
             // The latch's position at Awake is taken as closed, so the barrel must be shut when
             // this runs.
-            Vector3 localPos = parent.InverseTransformPoint(base.transform.position); // Closed local position
+            Vector3 localPos = parent.InverseTransformPoint(transform.position); // Closed local position
             
             float angleDelta = TargetDerringer.HingeValues.y - TargetDerringer.HingeValues.x;
             Vector3 axisVec = GetAxisVector(TargetDerringer.Hinge_Axis);
@@ -214,8 +214,7 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         // pointing direction.
         Vector3 barrelWorldForward = currentRot * TargetDerringer.transform.forward;
         
-        Vector3 downVec = Vector3.down;
-        Vector3 tangentAccel = Vector3.Cross(barrelWorldForward, downVec);
+        Vector3 tangentAccel = Vector3.Cross(barrelWorldForward, Vector3.down);
         // The axis component of forward crossed with down acts as the gravity torque. It is in
         // the hinge's own rotation sense, the one m_currentAngle moves in, whichever way
         // HingeValues run.
@@ -403,14 +402,14 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         if (TargetDerringer.m_hingeState == Derringer.HingeState.Closed)
         {
             if (TargetDerringer.m_hand != null && TargetDerringer.m_hand != hand) TargetDerringer.AltGrip = this;
-            base.FunctionalityEnabled = true;
+            FunctionalityEnabled = true;
             SetChambersAccessible(false);
             return;
         }
 
         // The grip's normal alternate-grip behaviour is switched off while the barrel is being
         // moved.
-        base.FunctionalityEnabled = false;
+        FunctionalityEnabled = false;
 
         if (TargetDerringer.m_hingeState == Derringer.HingeState.KickOut)
         {
