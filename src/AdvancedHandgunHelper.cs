@@ -491,7 +491,7 @@ public class AdvancedHandgunHelper : MonoBehaviour
 
         if (slideBack > 0.001f)
         {
-            // Rearward overbise when cocked, base pivot position when jammed forward
+            // Rearward overtravel when cocked, base pivot position when jammed forward
             if (cocked)
             {
                 targetHammer = Mathf.Lerp(HammerCocked, HammerRearward, slideBack);

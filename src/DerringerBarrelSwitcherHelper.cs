@@ -39,7 +39,7 @@ public class DerringerBarrelSwitcherHelper : MonoBehaviour
 
     [Header("Audio Feedback")]
     [Tooltip("Optional custom audio event when switching barrels. If empty, uses firearm default FireSelector sound.")]
-    public FistVR.AudioEvent AudEvent_SwitchBarrel;
+    public AudioEvent AudEvent_SwitchBarrel;
 
     /// <summary>
     /// The barrel index at the last sync, compared each frame to detect switches made elsewhere.

@@ -107,8 +107,8 @@ public class StreamlineDecocker : MonoBehaviour
 		{
 			return false;
 		}
-		float num = Vector2.Angle(touchpadAxes, dir);
-		if (num > 45f)
+		float angle = Vector2.Angle(touchpadAxes, dir);
+		if (angle > 45f)
 		{
 			return false;
 		}
