@@ -231,7 +231,6 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             // For example, a hand velocity change of 0.05 m/s over 0.011 s gives about 4.5 m/s² of
             // acceleration, and the barrel feels the opposite of this as an inertial push.
             Vector3 handAccel = (handVelWorld - m_lastHandVel) / delta;
-            m_lastHandVel = handVelWorld;
 
             Vector3 inertialReaction = -handAccel;
             Vector3 tangentInertial = Vector3.Cross(barrelWorldForward, inertialReaction);

@@ -153,9 +153,6 @@ public class FlaregunBarrelHandle : FVRAlternateGrip
 
             // Estimate linear hand acceleration
             Vector3 handAcc = (handVel - m_lastHandVel) / dt;
-            // FVRUpdate records it again at the end of every frame, simulated or not, so this
-            // difference always spans one frame.
-            m_lastHandVel = handVel;
 
             // Calculate impact torque on barrel lever
             Vector3 torque = Vector3.Cross(currentForward, -handAcc);
